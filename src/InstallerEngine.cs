@@ -30,7 +30,7 @@ internal sealed class InstallerEngine(bool english) : IDisposable
         Log("Translation model: " + options.InstallTranslationModel);
         Directory.CreateDirectory(installRoot);
         var installLockPath = SafePath.Child(installRoot, ".subtitle-studio-setup.lock");
-        await using var installLock = AcquireLock(installLockPath);
+        using var installLock = AcquireLock(installLockPath);
         // Staging lives under the install root under a fresh name per run, and it is removed in
         // the finally block whether setup succeeds or fails.
         var staging = SafePath.Child(installRoot, ".setup-staging", Guid.NewGuid().ToString("N"));
@@ -107,6 +107,8 @@ internal sealed class InstallerEngine(bool english) : IDisposable
     }
 
     public void CancelActiveProcess() => _processRunner.CancelActiveProcess();
+
+    internal string LogPath => _logPath;
 
     private void CopyPayload(string staging, string installRoot, PayloadManifest manifest, CancellationToken cancellationToken)
     {
@@ -306,7 +308,7 @@ internal sealed class InstallerEngine(bool english) : IDisposable
         catch { /* Drive metadata can be unavailable on network volumes; extraction will still fail clearly. */ }
     }
 
-    private static bool HasPinnedAiRuntimeManifest(string installRoot)
+    internal static bool HasPinnedAiRuntimeManifest(string installRoot)
     {
         try
         {
