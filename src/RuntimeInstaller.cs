@@ -95,10 +95,10 @@ internal sealed record RuntimeContract(string Version, string Url, string Hash)
         catch { return null; }
     }
 
-    // The zip is deleted after extraction; a hash mismatch throws before anything is extracted.
+    // The zip is deleted after extraction; a hash mismatch throws before the destination exists.
     public async Task DownloadAndExtractAsync(HttpFileDownloader downloader, string destination, Action<long> onBytes, CancellationToken cancellationToken)
     {
-        Directory.CreateDirectory(destination);
+        Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
         var zip = destination + ".zip";
         await downloader.DownloadAsync(Url, zip, Hash, onBytes, cancellationToken).ConfigureAwait(false);
         try { ZipFile.ExtractToDirectory(zip, destination); }
