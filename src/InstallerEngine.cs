@@ -79,7 +79,7 @@ internal sealed class InstallerEngine(bool english) : IDisposable
             // This must run after CopyPayload so that a file present in both the old and the new
             // payload is never deleted. It must also run before WriteInstallManifest overwrites
             // the record of the previous payload.
-            RemoveObsoletePayloadFiles(installRoot, previousPayloadFiles, payload.Files.Select(item => item.Path));
+            RemoveObsoletePayloadFiles(installRoot, previousPayloadFiles, payload.Files.Select(item => item.Path.Replace('\\', '/')));
             SettingsMerger.MergeInstallPaths(installRoot, _english);
             WindowsIntegration.CacheSetupExecutable(installRoot);
             // The manifest is written only after the files and settings are in place, so it lists
