@@ -4,7 +4,8 @@ using System.Security.Cryptography;
 
 namespace SubtitleStudioSetup;
 
-// Paths use '/', the form that the install manifest stores and compares on the next run.
+// Paths are as the hash list writes them; the engine turns them into the '/' form that the
+// install manifest stores and compares on the next run.
 internal sealed record PayloadFile(string Path, string Sha256);
 
 internal sealed record PayloadManifest(IReadOnlyList<PayloadFile> Files);
@@ -40,7 +41,7 @@ internal static class PayloadPackage
         {
             if (string.IsNullOrWhiteSpace(line)) continue;
             var space = line.IndexOf(' ');
-            var file = new PayloadFile(line[(space + 1)..].Trim().Replace('\\', '/'), line[..space]);
+            var file = new PayloadFile(line[(space + 1)..].Trim(), line[..space]);
             var path = SafePath.Child(root, NormalizeRelative(file.Path).Split(Path.DirectorySeparatorChar));
             // A file listed in the manifest but missing from the zip fails here as not found.
             using (var stream = File.OpenRead(path))
