@@ -134,8 +134,8 @@ internal sealed class LanguageSelectionForm : Form
         MinimizeBox = false;
         ShowInTaskbar = true;
         StartPosition = FormStartPosition.CenterScreen;
-        BackColor = Color.FromArgb(16, 18, 22);
-        ForeColor = Color.FromArgb(246, 247, 249);
+        BackColor = InstallerUi.Background;
+        ForeColor = InstallerUi.Text;
         Font = new Font("Segoe UI", 10F);
         Icon = InstallerUi.LoadIconSafe();
         // Enter confirms the current choice.
@@ -148,7 +148,7 @@ internal sealed class LanguageSelectionForm : Form
         // English is preselected, so the form can be confirmed without touching the list.
         _languages.SelectedIndex = 0;
         _languages.BorderStyle = BorderStyle.FixedSingle;
-        _languages.BackColor = Color.FromArgb(34, 39, 51);
+        _languages.BackColor = InstallerUi.Field;
         _languages.ForeColor = Color.White;
         _languages.ItemHeight = 25;
         _languages.SetBounds(22, 50, 296, 58);
