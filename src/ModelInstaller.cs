@@ -45,10 +45,10 @@ internal sealed class ModelInstaller
         string stageDirectory = SafePath.Child(installRoot, "Models", "Qwen", ".downloads", stageName);
         Directory.CreateDirectory(stageDirectory);
         // The downloader must sit beside the runtime Python; without it nothing is downloaded.
-        string hugging = Path.Combine(Path.GetDirectoryName(runtimePython)!, "hf.exe");
-        if (!File.Exists(hugging))
+        string downloader = Path.Combine(Path.GetDirectoryName(runtimePython)!, "hf.exe");
+        if (!File.Exists(downloader))
         {
-            throw new FileNotFoundException("The verified Hugging Face downloader was not found.", hugging);
+            throw new FileNotFoundException("The verified Hugging Face downloader was not found.", downloader);
         }
 
         // HF_HOME keeps the hub cache under the models folder instead of the user profile.
@@ -64,7 +64,7 @@ internal sealed class ModelInstaller
         string title = L("Скачивание ", "Downloading ") + package.FolderName;
         Report(progressStart, title + "…", package.Repository + " @ " + package.Revision);
         // Output lines become detail text only. The percentage comes from the polling loop below.
-        Task<int> command = _processRunner.RunAsync(hugging, ["download", package.Repository, "--revision", package.Revision, "--local-dir", stageDirectory], modelsRoot, environment, line =>
+        Task<int> command = _processRunner.RunAsync(downloader, ["download", package.Repository, "--revision", package.Revision, "--local-dir", stageDirectory], modelsRoot, environment, line =>
         {
             Report(progressStart, title + "…", line);
         }, cancellationToken);
