@@ -299,7 +299,7 @@ internal sealed class InstallerEngine(bool english) : IDisposable
             }
             if (options.InstallTranslationModel && !ModelInstaller.ValidateModel(Path.Combine(installRoot, "Models", "Qwen", InstallerConstants.TranslationModel.FolderName), InstallerConstants.TranslationModel, out _))
                 required += InstallerConstants.TranslationModel.WeightBytes;
-            required += 1_024L * 1024L * 1024L; // Extraction, staging, logs, and final rename headroom.
+            required += 1024L * 1024L * 1024L; // Extraction, staging, logs, and final rename headroom.
             if (drive.AvailableFreeSpace < required)
                 throw new IOException($"Not enough free space. Setup needs approximately {required / 1024.0 / 1024 / 1024:0.0} GB, but {drive.AvailableFreeSpace / 1024.0 / 1024 / 1024:0.0} GB is available.");
         }
