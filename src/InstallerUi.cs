@@ -51,7 +51,7 @@ internal static class InstallerUi
     {
         try
         {
-            using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("SubtitleStudioSetup.app.ico")!;
+            using Stream? stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("SubtitleStudioSetup.app.ico");
             return stream is null ? null : new Icon(stream);
         }
         catch
